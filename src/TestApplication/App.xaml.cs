@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace FENRONIX
+{
+    public class App : Application
+    {
+    }
+}
