@@ -924,7 +924,7 @@ namespace MIDATIX
             }
             var records = dr.Row.ItemArray;
             var index = records[0];
-            dtTestData.Rows.RemoveAt(Convert.ToInt32(index) - 1);
+            dtTestData.Rows.Remove(dr.Row);
 
             var entxData = new byte[100];
             entxData[0] = Convert.ToByte(index);//sn1
@@ -1051,6 +1051,7 @@ namespace MIDATIX
                 {
                     return;
                 }
+                selectRow = DgThreshold.SelectedItem == null ? -1 : dtThreData.Rows.IndexOf(((DataRowView) DgThreshold.SelectedItem).Row);
                 txBuff = new byte[256];
                 var sn = Convert.ToInt16(dtThreData.Rows[selectRow]["SN"]);
                 var snbuff = BitConverter.GetBytes(sn);
