@@ -644,6 +644,9 @@ namespace MIDATIX
 
             var sn = BitConverter.ToInt16(arg, 0);
 
+            if (sn != threDataIndex)
+                return;
+
             for (var i = 0; i < 9; i++)
             {
                 var wave = BitConverter.ToSingle(arg, 12 + i*4);
@@ -771,7 +774,7 @@ namespace MIDATIX
                     {
                         testRes = resPass;
                     }
-                    else if (w1Res == resWarn && w2Res == resWarn && w3Res == resWarn)
+                    else if (w1Res != resFail && w2Res != resFail && w3Res != resFail)
                     {
                         testRes = resWarn;
                     }
@@ -927,8 +930,9 @@ namespace MIDATIX
             dtTestData.Rows.Remove(dr.Row);
 
             var entxData = new byte[100];
-            entxData[0] = Convert.ToByte(index);//sn1
-            entxData[1] = 0x00;//sn2
+            var sn = BitConverter.GetBytes(Convert.ToUInt16(index));
+            entxData[0] = sn[0];//sn1
+            entxData[1] = sn[1];//sn2
             portDecode.send_cmd((byte) CMDS.CMD_PUSH_DEL, entxData, 2);
         }
 
@@ -1086,6 +1090,7 @@ namespace MIDATIX
                     catch (FormatException ez)
                     {
                         MessageBox.Show(ez.Message, Caption, MessageBoxButton.OK, MessageBoxImage.Error);
+                        return;
                     }
 
                 }

@@ -88,8 +88,8 @@ namespace MIDATIX
                     XmlNodeList list = xn.ChildNodes;
                     foreach (XmlNode node1 in list)
                     {
-                        XmlElement element = (XmlElement)node1;
-                        if (element.GetAttribute("key").ToString() == key)
+                        XmlElement element = node1 as XmlElement;
+                        if (element != null && element.GetAttribute("key").ToString() == key)
                         {
                             element.SetAttribute("key", key);
                             element.SetAttribute("value", value);
@@ -100,7 +100,9 @@ namespace MIDATIX
                 }
             }
             catch
-            { }
+            {
+                throw;
+            }
         }
 
         public static XmlDocument Loadpath(string path)

@@ -18,8 +18,16 @@ namespace MIDATIX
         public static byte[] Object2Bytes(object obj)
         {
             byte[] buff = new byte[Marshal.SizeOf(obj)];
-            IntPtr ptr = Marshal.UnsafeAddrOfPinnedArrayElement(buff, 0);
-            Marshal.StructureToPtr(obj, ptr, true);
+            GCHandle handle = GCHandle.Alloc(buff, GCHandleType.Pinned);
+            try
+            {
+                IntPtr ptr = Marshal.UnsafeAddrOfPinnedArrayElement(buff, 0);
+                Marshal.StructureToPtr(obj, ptr, true);
+            }
+            finally
+            {
+                handle.Free();
+            }
 
             return buff;
         }

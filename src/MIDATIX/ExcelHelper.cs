@@ -134,7 +134,7 @@ namespace MIDATIX
         {
             using (MemoryStream ms = new MemoryStream())
             {
-                using (FileStream fs = new FileStream(strFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite))//新保存的文件位置
+                using (FileStream fs = new FileStream(strFileName, FileMode.Create, FileAccess.ReadWrite))//新保存的文件位置
                 {
                     workbook.Write(fs);
                     fs.Close();
@@ -211,6 +211,18 @@ namespace MIDATIX
             }
             int rowIndex = 0;
 
+            HSSFCellStyle cellStyle1 = (HSSFCellStyle)workbook.CreateCellStyle();
+            cellStyle1.Alignment = HorizontalAlignment.Center;    //文本水平居中
+            HSSFFont font1 = (HSSFFont)workbook.CreateFont();
+            font1.FontHeightInPoints = 11;
+            font1.FontName = "Times New Roman";
+
+            HSSFCellStyle cellStyle2 = (HSSFCellStyle)workbook.CreateCellStyle();
+            cellStyle2.Alignment = HorizontalAlignment.Center;    //文本水平居中
+            cellStyle2.VerticalAlignment = VerticalAlignment.Center;  //文本垂直居中
+
+            cellStyle1.SetFont(font1);
+
             foreach (DataRow row in dtSource.Rows)
             {
                 #region 新建表，填充表头，填充列头，样式
@@ -240,7 +252,7 @@ namespace MIDATIX
 
                     #region 列头及样式
                     {
-                        HSSFRow headerRow = (HSSFRow)sheet.CreateRow(0);
+                        HSSFRow headerRow = (HSSFRow)sheet.CreateRow(string.IsNullOrEmpty(strHeaderText) ? 0 : 1);
                         HSSFCellStyle headStyle = (HSSFCellStyle)workbook.CreateCellStyle();
                         headStyle.Alignment = HorizontalAlignment.Center;    //文本水平居中
                         HSSFFont font = (HSSFFont)workbook.CreateFont();
@@ -265,24 +277,13 @@ namespace MIDATIX
                     }
                     #endregion
 
-                    rowIndex = 1;
+                    rowIndex = sheet.LastRowNum + 1;
                 }
                 #endregion
 
                 #region 填充内容
                 HSSFRow dataRow = (HSSFRow)sheet.CreateRow(rowIndex);
 
-                HSSFCellStyle cellStyle1 = (HSSFCellStyle)workbook.CreateCellStyle();
-                cellStyle1.Alignment = HorizontalAlignment.Center;    //文本水平居中
-                HSSFFont font1 = (HSSFFont)workbook.CreateFont();
-                font1.FontHeightInPoints = 11;
-                font1.FontName = "Times New Roman";
-
-                HSSFCellStyle cellStyle2 = (HSSFCellStyle)workbook.CreateCellStyle();
-                cellStyle2.Alignment = HorizontalAlignment.Center;    //文本水平居中
-                cellStyle2.VerticalAlignment = VerticalAlignment.Center;  //文本垂直居中
-
-                cellStyle1.SetFont(font1);
                 foreach (DataColumn column in dtSource.Columns)
                 {
                     HSSFCell newCell = (HSSFCell)dataRow.CreateCell(column.Ordinal);
@@ -333,7 +334,7 @@ namespace MIDATIX
 
                 rowIndex++;
             }
-            using (MemoryStream ms = new MemoryStream())
+            MemoryStream ms = new MemoryStream();
             {
                 workbook.Write(ms);
                 ms.Flush();

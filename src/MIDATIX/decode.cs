@@ -185,7 +185,7 @@ namespace MIDATIX
                         }
                     }
                     else
-                        rev_num = 0;
+                        Array.Copy(rev_buf, 1, rev_buf, 0, --rev_num);
                 }
                 if (readnum > 0)
                     time = 0;
@@ -209,13 +209,13 @@ namespace MIDATIX
 
         private void sys_port_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
-            byte[] buf = new byte[1024];
-
             int readnum = sys_port.BytesToRead;
+
+            byte[] buf = new byte[readnum];
 
             int num2 = sys_port.Read(buf, 0, readnum);
 
-            write_buffer(ref usartbuf, buf, readnum);
+            write_buffer(ref usartbuf, buf, num2);
         }
 
         public void star_decode()

@@ -71,6 +71,11 @@ namespace MIDATIX.Tests
                 Assert.Equal(CMDS.CMD_PUSH_dbm, call.Item1);
                 Assert.Equal(new byte[] { 1, 2, 3, 250 }, Sub(call.Item2, 4));
                 Assert.Equal(9, call.Item3);
+
+                // A stray byte before a frame costs that byte, not the frame.
+                Feed(port, new byte[] { 0x4a });
+                Feed(port, Frame(CMDS.CMD_LINK, new byte[] { 8 }));
+                Assert.Equal(CMDS.CMD_LINK, Next(calls).Item1);
             });
         }
 

@@ -38,6 +38,55 @@ namespace MIDATIX.Tests
         }
 
         [Fact]
+        public void ExportWithTitleKeepsTitleAboveColumnNamesForManyRows()
+        {
+            var table = new DataTable();
+            table.Columns.Add("DataName");
+            for (var i = 0; i < 2500; i++)
+            {
+                table.Rows.Add("TEST" + i);
+            }
+
+            using (var ms = ExcelHelper.DataTableToExcel(table, "Records"))
+            {
+                var sheet = new HSSFWorkbook(ms).GetSheetAt(0);
+                Assert.Equal("Records", sheet.GetRow(0).GetCell(0).StringCellValue);
+                Assert.Equal("DataName", sheet.GetRow(1).GetCell(0).StringCellValue);
+                Assert.Equal("TEST2499", sheet.GetRow(2501).GetCell(0).StringCellValue);
+            }
+        }
+
+        [Fact]
+        public void SavingOverALargerFileLeavesOnlyTheNewWorkbook()
+        {
+            var path = Path.GetTempFileName();
+            File.WriteAllBytes(path, new byte[100000]);
+            var workbook = new HSSFWorkbook();
+            workbook.CreateSheet();
+
+            ExcelHelper.SaveData(workbook, path);
+
+            var written = new MemoryStream();
+            workbook.Write(written);
+            Assert.Equal(written.ToArray(), File.ReadAllBytes(path));
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void KeyedSettingAfterACommentIsUpdatedAndAMissingFileIsReported()
+        {
+            var path = Path.GetTempFileName();
+            File.WriteAllText(path, "<Setting><!-- ports --><add key=\"Port\" value=\"COM1\" info=\"\"/></Setting>");
+
+            XmlHelper.Updata(path, "Setting", "Port", "COM3", "last");
+
+            var element = (System.Xml.XmlElement) XmlHelper.Loadpath(path).SelectSingleNode("Setting/add");
+            Assert.Equal("COM3", element.GetAttribute("value"));
+            File.Delete(path);
+            Assert.Throws<FileNotFoundException>(() => XmlHelper.Updata(path, "Setting", "Port", "COM4", ""));
+        }
+
+        [Fact]
         public void LanguageIsKeptInConfigAndOtherSettingsStay()
         {
             var path = Path.GetTempFileName();
