@@ -80,7 +80,7 @@ namespace MIDATIX
         private string msgDisConnectPort;
         private string msgNoTestData;
         private string msgPowerSuccessCal;
-        private string msgResetFortory;
+        private string msgResetFactory;
         private string msgSetSuccess;
         private string msgUsingThre;
         private readonly Person person;
@@ -123,7 +123,7 @@ namespace MIDATIX
             LoadLanguage();
             isSelectChanged = true;
 
-            portDecode.star_decode();
+            portDecode.start_decode();
             portDecode.add_cmd(CMDS.CMD_LINK, cmd_link);
             portDecode.add_cmd(CMDS.CMD_PUSH_CAL, cmd_cal);
             portDecode.add_cmd(CMDS.CMD_PUSH_OPM, cmd_comcal);
@@ -270,7 +270,7 @@ namespace MIDATIX
 
         #region 按键
 
-        private static void FindFile(string dir)
+        private static void CreateDirectory(string dir)
         {
             if (!File.Exists(dir))
             {
@@ -304,7 +304,7 @@ namespace MIDATIX
                     msgDestAddr = "目标地址:";
                     msgConnectSuccess = "连接成功!";
                     msgCalComplete = "校准完成!";
-                    msgResetFortory = "恢复出厂设置成功!";
+                    msgResetFactory = "恢复出厂设置成功!";
                     msgConfirmResetFactory = "确认恢复出厂设置?";
                     msgNoTestData = "当前无测试数据!";
                     msgDataUploadOver = "数据上传完成!";
@@ -336,7 +336,7 @@ namespace MIDATIX
                     msgDestAddr = "DestAddress:";
                     msgConnectSuccess = "Connect Successful!";
                     msgCalComplete = "Calibration Complete!";
-                    msgResetFortory = "Restore factory settings successfully！";
+                    msgResetFactory = "Restore factory settings successfully！";
                     msgConfirmResetFactory = "Confirm recovery factory set?";
                     msgNoTestData = "There is no test data!";
                     msgDataUploadOver = "Test Data Upload Over!";
@@ -368,7 +368,7 @@ namespace MIDATIX
                     msgDestAddr = "Dirección de destino";
                     msgConnectSuccess = "Conexiónexitosa!";
                     msgCalComplete = "Calibrado con !";
-                    msgResetFortory = "Restauración de la configuración de fábrica exitosa!";
+                    msgResetFactory = "Restauración de la configuración de fábrica exitosa!";
                     msgConfirmResetFactory = "Desea recuperar la configuración de fábrica?";
                     msgNoTestData = "No hay resultados de prueba!";
                     msgDataUploadOver = "Resultados cargados!";
@@ -555,7 +555,7 @@ namespace MIDATIX
 
             Dispatcher.Invoke((Action) (() =>
                 {
-                    MessageBox.Show(msgResetFortory, Caption, MessageBoxButton.OK);
+                    MessageBox.Show(msgResetFactory, Caption, MessageBoxButton.OK);
                 }
                 ));
         }
@@ -740,11 +740,11 @@ namespace MIDATIX
             dW2Value = Math.Round(BitConverter.ToSingle(arg, 4), 1);
             dW3Value = Math.Round(BitConverter.ToSingle(arg, 8), 1);
             byte thr_num = arg[12];
-            var tmpDt1 = originTime.AddYears(arg[13]);
-            tmpDt1 = tmpDt1.AddMonths(arg[14] - 1);
-            tmpDt1 = tmpDt1.AddDays(arg[15] - 1);
-            tmpDt1 = tmpDt1.AddHours(arg[16]);
-            originTime = tmpDt1.AddMinutes(arg[17]);
+            var tmpDt = originTime.AddYears(arg[13]);
+            tmpDt = tmpDt.AddMonths(arg[14] - 1);
+            tmpDt = tmpDt.AddDays(arg[15] - 1);
+            tmpDt = tmpDt.AddHours(arg[16]);
+            originTime = tmpDt.AddMinutes(arg[17]);
             var dataName = Encoding.ASCII.GetString(arg, 19, 8);
             var threNum = string.Empty;
             var testRes = string.Empty;
@@ -819,36 +819,36 @@ namespace MIDATIX
 
         private void cmd_zero(byte[] arg, byte addr)
         {
-            var u8zero = new int[32];
+            var zeroValues = new int[32];
 
             string retStr = null;
 
             for (var i = 0; i < 32; i++)
             {
-                u8zero[i] = BitConverter.ToInt32(arg, 4 * i);
+                zeroValues[i] = BitConverter.ToInt32(arg, 4 * i);
             }
 
             retStr += "1310 zero ";
             for (var i = 0; i < 8; i++)
             {
-                retStr += u8zero[i] + "  ";
+                retStr += zeroValues[i] + "  ";
             }
             retStr += "\r\n 1490 zero ";
 
             for (var i = 0; i < 8; i++)
             {
-                retStr += u8zero[8 + i] + "  ";
+                retStr += zeroValues[8 + i] + "  ";
             }
             retStr += "\r\n 1550 zero ";
             for (var i = 0; i < 8; i++)
             {
-                retStr += u8zero[16 + i] + "  ";
+                retStr += zeroValues[16 + i] + "  ";
             }
 
             retStr += "\r\n OPM zero ";
             for (var i = 0; i < 8; i++)
             {
-                retStr += u8zero[24 + i] + "  ";
+                retStr += zeroValues[24 + i] + "  ";
             }
 
             Dispatcher.Invoke((Action)(() =>
@@ -965,7 +965,7 @@ namespace MIDATIX
                 return;
             }
             var  rowViews = new DataRowView[rowsCount];
-            var dt1 = new DataTable();
+            var dtSaveData = new DataTable();
             var colNames = new List<string>();
             switch (LangChange.SelectedIndex)
             {
@@ -1006,7 +1006,7 @@ namespace MIDATIX
                 
                 foreach (var name in colNames)
                 {
-                    dt1.Columns.Add(name);
+                    dtSaveData.Columns.Add(name);
 
                 }
                 for (var i = 0; i < rowsCount; i++)
@@ -1015,13 +1015,13 @@ namespace MIDATIX
                     if (rowViews[i] == null)
                         continue;
                     var records = rowViews[i].Row.ItemArray;
-                    dt1.Rows.Add(records);
+                    dtSaveData.Rows.Add(records);
                 }
 
-                var strDate2 = DateTime.Now.ToString("yyyyMMddHHmmss");
+                var strDate = DateTime.Now.ToString("yyyyMMddHHmmss");
 
                 var curpath = System.Windows.Forms.Application.StartupPath;
-                FindFile(SaveDirPath);
+                CreateDirectory(SaveDirPath);
 
                 System.Windows.Forms.SaveFileDialog saveFileDialog = new System.Windows.Forms.SaveFileDialog();
 
@@ -1033,7 +1033,7 @@ namespace MIDATIX
 
                 saveFileDialog.RestoreDirectory = true;
 
-                saveFileDialog.FileName = strDate2; //文件名
+                saveFileDialog.FileName = strDate; //文件名
 
 
                 var save = saveFileDialog;
@@ -1043,7 +1043,7 @@ namespace MIDATIX
                     return;
                 }
                 var sPath = save.FileName;
-                ExcelHelper.DataTableToExcel(dt1, "", sPath);
+                ExcelHelper.DataTableToExcel(dtSaveData, "", sPath);
         }
 
         private void SetThreshold(object sender , RoutedEventArgs e)
@@ -1237,7 +1237,7 @@ namespace MIDATIX
                     msgDestAddr = "目标地址:";
                     msgConnectSuccess = "连接成功!";
                     msgCalComplete = "校准完成!";
-                    msgResetFortory = "恢复出厂设置成功!";
+                    msgResetFactory = "恢复出厂设置成功!";
                     msgConfirmResetFactory = "确认恢复出厂设置?";
                     msgNoTestData = "当前无测试数据!";
                     msgDataUploadOver = "数据上传完成!";
@@ -1270,7 +1270,7 @@ namespace MIDATIX
                     msgDestAddr = "DestAddress:";
                     msgConnectSuccess = "Connect Successful!";
                     msgCalComplete = "Calibration Complete!";
-                    msgResetFortory = "Restore factory settings successfully！";
+                    msgResetFactory = "Restore factory settings successfully！";
                     msgConfirmResetFactory = "Confirm recovery factory set?";
                     msgNoTestData = "There is no test data!";
                     msgDataUploadOver = "Test Data Upload Over!";
@@ -1303,7 +1303,7 @@ namespace MIDATIX
                     msgDestAddr = "Dirección de destino";
                     msgConnectSuccess = "Conexiónexitosa!";
                     msgCalComplete = "Calibrado con !";
-                    msgResetFortory = "Restauración de la configuración de fábrica exitosa!";
+                    msgResetFactory = "Restauración de la configuración de fábrica exitosa!";
                     msgConfirmResetFactory = "Desea recuperar la configuración de fábrica?";
                     msgNoTestData = "No hay resultados de prueba!";
                     msgDataUploadOver = "Resultados cargados!";

@@ -213,12 +213,12 @@ namespace MIDATIX
 
             byte[] buf = new byte[readnum];
 
-            int num2 = sys_port.Read(buf, 0, readnum);
+            int recvnum = sys_port.Read(buf, 0, readnum);
 
-            write_buffer(ref usartbuf, buf, num2);
+            write_buffer(ref usartbuf, buf, recvnum);
         }
 
-        public void star_decode()
+        public void start_decode()
         {
             t.Start();         //开启线程
         }

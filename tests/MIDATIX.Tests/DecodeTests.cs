@@ -42,7 +42,7 @@ namespace MIDATIX.Tests
                 var c = cmd;
                 port.add_cmd(c, (arg, addr) => calls.Add(Tuple.Create(c, arg == null ? null : (byte[]) arg.Clone(), addr)));
             }
-            port.star_decode();
+            port.start_decode();
             try
             {
                 body(port, calls);
