@@ -5,6 +5,7 @@ using System.Text;
 using System.Data;
 using System.IO;
 using System.Windows.Forms;
+using NPOI.SS;
 using NPOI.SS.UserModel;
 using NPOI.HSSF.UserModel;
 using NPOI.HPSF;
@@ -96,7 +97,7 @@ namespace MIDATIX
         //写入数据
         private static void WriteData(HSSFWorkbook workbook, HSSFSheet sheet, DataTable dtSource, int rowHeight, int startRow)
         {
-            HSSFRow dataRow = new HSSFRow();
+            HSSFRow dataRow;
             ICellStyle cellStyle = workbook.CreateCellStyle();
 
             cellStyle.Alignment = HorizontalAlignment.Center;    //文本水平居中
@@ -132,14 +133,9 @@ namespace MIDATIX
         //保存文件
         public static void SaveData(HSSFWorkbook workbook, string strFileName)
         {
-            using (MemoryStream ms = new MemoryStream())
+            using (FileStream fs = new FileStream(strFileName, FileMode.Create, FileAccess.ReadWrite))//新保存的文件位置
             {
-                using (FileStream fs = new FileStream(strFileName, FileMode.Create, FileAccess.ReadWrite))//新保存的文件位置
-                {
-                    workbook.Write(fs);
-                    fs.Close();
-                    fs.Dispose();
-                }
+                workbook.Write(fs);
             }
         }
 
@@ -226,7 +222,7 @@ namespace MIDATIX
             foreach (DataRow row in dtSource.Rows)
             {
                 #region 新建表，填充表头，填充列头，样式
-                if (rowIndex == 65535 || rowIndex == 0)
+                if (rowIndex == SpreadsheetVersion.EXCEL97.LastRowIndex || rowIndex == 0)
                 {
                     if (rowIndex != 0)
                     {
@@ -242,7 +238,7 @@ namespace MIDATIX
                         HSSFCellStyle headStyle = (HSSFCellStyle)workbook.CreateCellStyle();
                         HSSFFont font = (HSSFFont)workbook.CreateFont();
                         font.FontHeightInPoints = 20;
-                        font.Boldweight = 700;
+                        font.Boldweight = (short)FontBoldWeight.Bold;
                         font.FontName = "Times New Roman";
                         headStyle.SetFont(font);
                         headerRow.GetCell(0).CellStyle = headStyle;
@@ -257,7 +253,7 @@ namespace MIDATIX
                         headStyle.Alignment = HorizontalAlignment.Center;    //文本水平居中
                         HSSFFont font = (HSSFFont)workbook.CreateFont();
                         font.FontHeightInPoints = 11;
-                        font.Boldweight = 700; //表头文本加粗
+                        font.Boldweight = (short)FontBoldWeight.Bold; //表头文本加粗
                         //文本垂直水平居中
                         HSSFCellStyle cellStyle = (HSSFCellStyle)workbook.CreateCellStyle();
                         cellStyle.Alignment = HorizontalAlignment.Center;    //文本水平居中
@@ -335,13 +331,11 @@ namespace MIDATIX
                 rowIndex++;
             }
             MemoryStream ms = new MemoryStream();
-            {
-                workbook.Write(ms);
-                ms.Flush();
-                ms.Position = 0;
+            workbook.Write(ms);
+            ms.Flush();
+            ms.Position = 0;
 
-                return ms;
-            }
+            return ms;
         }
     }
 }
