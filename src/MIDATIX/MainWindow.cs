@@ -515,7 +515,7 @@ namespace MIDATIX
 
             var result = MessageBox.Show(msgConfirmClearData, Caption, MessageBoxButton.OKCancel,
                  MessageBoxImage.Warning);
-            if (result != (MessageBoxResult.OK)) return;
+            if (result != MessageBoxResult.OK) return;
             dtTestData.Clear();
 
             var entxdata = new byte[100];
@@ -597,7 +597,7 @@ namespace MIDATIX
 
             for (var i = 0; i < 10; i++)
             {
-                user += ((char) (arg[i])).ToString();
+                user += (char) arg[i];
             }
 
             var u16Year = BitConverter.ToInt16(arg, 10);
@@ -625,15 +625,15 @@ namespace MIDATIX
 
 
             double wave1,wave2,wave3,waveOpm;
-            wave1 = Math.Round((Double)lambda0, 2);
-            wave2 = Math.Round((Double)lambda1, 2);
-            wave3 = Math.Round((Double)lambda2, 2);
-            waveOpm = Math.Round((Double)opmValue, 2);
+            wave1 = Math.Round(lambda0, 2);
+            wave2 = Math.Round(lambda1, 2);
+            wave3 = Math.Round(lambda2, 2);
+            waveOpm = Math.Round(opmValue, 2);
 
             person.Wave1Value = string.Format("{0}dBm", wave1);
             person.Wave2Value = string.Format("{0}dBm", wave2);
             person.Wave3Value = string.Format("{0}dBm", wave3);
-            person.OpmWave = string.Format(opmWave.ToString());
+            person.OpmWave = opmWave.ToString();
             person.OpmValue = string.Format("{0}dBm", waveOpm);
         
         }
@@ -793,7 +793,7 @@ namespace MIDATIX
                 var w3Str = string.Format("{0} ({1})", dW3Value, wResult[2]);
                 List<object> entxList = new List<object>()
                 {
-                    (object) testDataIndex,
+                    testDataIndex,
                     dataName, w1Str, w2Str, w3Str, threNum, threName, testRes,
                    originTime
                 };
@@ -1036,13 +1036,12 @@ namespace MIDATIX
                 saveFileDialog.FileName = strDate; //文件名
 
 
-                var save = saveFileDialog;
-                var ret = save.ShowDialog();
+                var ret = saveFileDialog.ShowDialog();
                 if (ret == System.Windows.Forms.DialogResult.Cancel)
                 {
                     return;
                 }
-                var sPath = save.FileName;
+                var sPath = saveFileDialog.FileName;
                 ExcelHelper.DataTableToExcel(dtSaveData, "", sPath);
         }
 

@@ -89,7 +89,7 @@ namespace MIDATIX
                     foreach (XmlNode node1 in list)
                     {
                         XmlElement element = node1 as XmlElement;
-                        if (element != null && element.GetAttribute("key").ToString() == key)
+                        if (element != null && element.GetAttribute("key") == key)
                         {
                             element.SetAttribute("key", key);
                             element.SetAttribute("value", value);

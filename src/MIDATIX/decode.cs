@@ -73,7 +73,7 @@ namespace MIDATIX
                 {
                     sys_port.Write(data, 0, len);
                 }
-                catch (Exception err)
+                catch (Exception)
                 { }
             }
 
@@ -82,7 +82,7 @@ namespace MIDATIX
             {
                 sys_port.Write(ByteConvertHelper.Object2Bytes(checksum), 0, 2);
             }
-            catch (Exception err)
+            catch (Exception)
             { }
         }
 
@@ -150,7 +150,7 @@ namespace MIDATIX
                 }
                 if (rev_num >= 10)
                 {
-                    rev_pload.head = (Sendhead)(((playload)ByteConvertHelper.Bytes2Object(rev_buf, typeof(playload))).head);
+                    rev_pload.head = ((playload)ByteConvertHelper.Bytes2Object(rev_buf, typeof(playload))).head;
                     if ((rev_pload.head.head1 == 0x4a) && (rev_pload.head.head2 == 0x57) && (rev_pload.head.checksum == add_sum(rev_buf, 8)) && (rev_pload.head.len >= 2))
                     {
                         if (rev_num < (10 + rev_pload.head.len))
