@@ -1253,7 +1253,7 @@ namespace MIDATIX
                     {
                         Connect.Content = "连接";
                     }
-                    XmlHelper.Updata(XmlPath, path, "0");
+                    XmlHelper.Update(XmlPath, path, "0");
                     break;
                 case 1:
                     LoadLangFile(@".\lang\en-us.xaml");
@@ -1286,7 +1286,7 @@ namespace MIDATIX
                     {
                         Connect.Content = "Connect";
                     }
-                    XmlHelper.Updata(XmlPath, path, "1");
+                    XmlHelper.Update(XmlPath, path, "1");
                     break;
                 case 2:
                     LoadLangFile(@".\lang\sp.xaml");
@@ -1319,7 +1319,7 @@ namespace MIDATIX
                     {
                         Connect.Content = "Conexión ";
                     }
-                    XmlHelper.Updata(XmlPath, path, "2");
+                    XmlHelper.Update(XmlPath, path, "2");
                     break;
 
             }

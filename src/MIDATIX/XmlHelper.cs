@@ -61,7 +61,7 @@ namespace MIDATIX
             return result;
         }
        //根据节点名，保存xml数据
-        public static void Updata(string path, string node, string value)
+        public static void Update(string path, string node, string value)
         {
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
@@ -75,7 +75,7 @@ namespace MIDATIX
         }
 
         //根据节点名，保存xml数据，修该属性名值对
-        public static void Updata(string path, string node, string key, string value, string info)
+        public static void Update(string path, string node, string key, string value, string info)
         {
             try
             {

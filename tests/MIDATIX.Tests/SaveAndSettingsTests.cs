@@ -78,12 +78,12 @@ namespace MIDATIX.Tests
             var path = Path.GetTempFileName();
             File.WriteAllText(path, "<Setting><!-- ports --><add key=\"Port\" value=\"COM1\" info=\"\"/></Setting>");
 
-            XmlHelper.Updata(path, "Setting", "Port", "COM3", "last");
+            XmlHelper.Update(path, "Setting", "Port", "COM3", "last");
 
             var element = (System.Xml.XmlElement) XmlHelper.Loadpath(path).SelectSingleNode("Setting/add");
             Assert.Equal("COM3", element.GetAttribute("value"));
             File.Delete(path);
-            Assert.Throws<FileNotFoundException>(() => XmlHelper.Updata(path, "Setting", "Port", "COM4", ""));
+            Assert.Throws<FileNotFoundException>(() => XmlHelper.Update(path, "Setting", "Port", "COM4", ""));
         }
 
         [Fact]
@@ -92,7 +92,7 @@ namespace MIDATIX.Tests
             var path = Path.GetTempFileName();
             File.Copy("Config.xml", path, true);
 
-            XmlHelper.Updata(path, "Setting/Language", "2");
+            XmlHelper.Update(path, "Setting/Language", "2");
 
             var doc = XmlHelper.Loadpath(path);
             Assert.Equal("2", doc.SelectSingleNode("Setting/Language").InnerText);
@@ -100,7 +100,7 @@ namespace MIDATIX.Tests
             Assert.Equal("", doc.SelectSingleNode("Setting/CompanyName").InnerText);
 
             var before = File.ReadAllBytes(path);
-            XmlHelper.Updata(path, "Setting/Missing", "0");
+            XmlHelper.Update(path, "Setting/Missing", "0");
             Assert.Equal(before, File.ReadAllBytes(path));
             File.Delete(path);
         }
